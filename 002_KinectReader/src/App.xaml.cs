@@ -1,0 +1,8 @@
+using System.Windows;
+
+namespace KinectReader
+{
+    public partial class App : Application
+    {
+    }
+}
