@@ -38,7 +38,7 @@ namespace EMGUTest
         private Image<Gray, Byte> _cvImageGray = null;
         private Image<Bgr, Byte> _supportFrame = null;
         public Int32 MeanNumber { get {return _meanNumber;}
-                                  set { _meanNumber = value; } }
+                                  set { _meanNumber = value; OnPropertyChanged("MeanNumber"); } }
         private DispatcherTimer _myLeftHandTimer;
 
         /// <summary>

@@ -44,7 +44,7 @@ namespace KinectReader
             _captureDepth = new Capture(@"C:\Lanvano\dephtVideo.avi");
             sr1 = new StreamReader(@"C:\Lanvano\skeleton3D.txt");
             sr2 = new StreamReader(@"C:\Lanvano\skeleton_norm.txt");
-            bmp = new System.Drawing.Bitmap(@"C:\Users\Lanvano\Desktop\Visual Studio & Kinect\KinectReader\KinectReader\black.bmp", true);
+            bmp = new System.Drawing.Bitmap(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "black.bmp"), true);
 
             background = CreateBitmapSourceFromBitmap(bmp);
 
