@@ -78,15 +78,11 @@ namespace Microsoft.Kinect
         public SkeletonTrackingState TrackingState { get; set; }
     }
 
-    public class DepthImageFrame : IDisposable
+    public class ImageFrame<TPixel> : IDisposable
     {
-        public const int PlayerIndexBitmask = 7;
-        public const int PlayerIndexBitmaskWidth = 3;
-        // Focal length in depth pixels of a 640x480 picture with a 57 degree wide view.
-        private const float FocalLength = 571.4f;
-        private readonly short[] _data;
+        private readonly TPixel[] _data;
 
-        public DepthImageFrame(int width, int height, short[] data)
+        public ImageFrame(int width, int height, TPixel[] data)
         {
             Width = width;
             Height = height;
@@ -97,7 +93,19 @@ namespace Microsoft.Kinect
         public int Height { get; private set; }
         public int PixelDataLength { get { return _data.Length; } }
 
-        public void CopyPixelDataTo(short[] pixelData) { Array.Copy(_data, pixelData, _data.Length); }
+        public void CopyPixelDataTo(TPixel[] pixelData) { Array.Copy(_data, pixelData, _data.Length); }
+
+        public void Dispose() { }
+    }
+
+    public class DepthImageFrame : ImageFrame<short>
+    {
+        public const int PlayerIndexBitmask = 7;
+        public const int PlayerIndexBitmaskWidth = 3;
+        // Focal length in depth pixels of a 640x480 picture with a 57 degree wide view.
+        private const float FocalLength = 571.4f;
+
+        public DepthImageFrame(int width, int height, short[] data) : base(width, height, data) { }
 
         public DepthImagePoint MapFromSkeletonPoint(SkeletonPoint point)
         {
@@ -114,28 +122,11 @@ namespace Microsoft.Kinect
         {
             return new ColorImagePoint { X = depthX, Y = depthY };
         }
-
-        public void Dispose() { }
     }
 
-    public class ColorImageFrame : IDisposable
+    public class ColorImageFrame : ImageFrame<byte>
     {
-        private readonly byte[] _data;
-
-        public ColorImageFrame(int width, int height, byte[] data)
-        {
-            Width = width;
-            Height = height;
-            _data = data;
-        }
-
-        public int Width { get; private set; }
-        public int Height { get; private set; }
-        public int PixelDataLength { get { return _data.Length; } }
-
-        public void CopyPixelDataTo(byte[] pixelData) { Array.Copy(_data, pixelData, _data.Length); }
-
-        public void Dispose() { }
+        public ColorImageFrame(int width, int height, byte[] data) : base(width, height, data) { }
     }
 
     public class SkeletonFrame : IDisposable
@@ -169,7 +160,7 @@ namespace Microsoft.Kinect
 
     public class KinectStream
     {
-        public bool IsEnabled { get; private set; }
+        internal bool IsEnabled { get; private set; }
 
         public void Enable() { IsEnabled = true; }
     }
