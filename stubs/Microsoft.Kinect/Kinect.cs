@@ -174,7 +174,6 @@ namespace Microsoft.Kinect
     {
         private const int Width = 640, Height = 480;
         private Timer _timer;
-        private SynchronizationContext _context;
 
         public static ReadOnlyCollection<KinectSensor> KinectSensors { get; } =
             new ReadOnlyCollection<KinectSensor>(new[] { new KinectSensor() });
@@ -191,11 +190,11 @@ namespace Microsoft.Kinect
         {
             if (_timer != null)
                 return;
-            _context = SynchronizationContext.Current;
+            SynchronizationContext context = SynchronizationContext.Current;
             _timer = new Timer(_ =>
             {
-                if (_context == null) SendFrames(null);
-                else _context.Post(SendFrames, null);
+                if (context == null) SendFrames(null);
+                else context.Post(SendFrames, null);
             }, null, 0, 33);
         }
 
