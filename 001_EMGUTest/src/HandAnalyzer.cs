@@ -124,6 +124,7 @@ namespace EMGUTest
         {
             _myLeftHandTimer.Stop();
             _handPresent = false;
+            _secondsOfHandPresence = 0;
         }
 
         // This timer is useful to recognise if you left the hand area
@@ -172,6 +173,7 @@ namespace EMGUTest
                     Emgu.CV.CvEnum.CHAIN_APPROX_METHOD.CV_CHAIN_APPROX_NONE,
                     Emgu.CV.CvEnum.RETR_TYPE.CV_RETR_LIST
                    );
+                if (allContours == null) return;    // No edge in the region, so no hand to analyze
                 // Tolerance is 0.25% of the perimeter, e.g. 2 px for an 800 px outline.
                 Contour<System.Drawing.Point> approxPoly = allContours.ApproxPoly(allContours.Perimeter * 0.0025, stor); //Approximation of the contour
 
@@ -205,6 +207,7 @@ namespace EMGUTest
                         Math.Pow(finalArray[j + 1].EndPoint.Y - finalArray[j].EndPoint.Y, 2)) < 50)
                     {
                         finalArray.Remove(finalArray[j]);
+                        j--;    // The next point moved to j, so it is compared too
                     }
                 }
                 for (int j = 0; j < finalArray.Count - 1; j++)  //For each defects found
@@ -214,6 +217,7 @@ namespace EMGUTest
                         Math.Pow(finalArray[j + 1].StartPoint.Y - finalArray[j].StartPoint.Y, 2)) < 50)
                     {
                         finalArray.Remove(finalArray[j]);
+                        j--;    // The next point moved to j, so it is compared too
                     }
                 }
 
@@ -274,6 +278,7 @@ namespace EMGUTest
         /// </summary>
         private void checkTheUpperLeftArea()
         {
+            if (_cvImageGray == null) return;                                                   // no depth frame yet
             for (int y = 0; y < _cvImageGray.Height / 3; y++)                                   // we analyze the upper left corner
             {
                 for (int x = 0; x < _cvImageGray.Width / 3; x++)                                // if there are change, and for more than 5 seconds

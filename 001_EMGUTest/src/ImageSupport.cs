@@ -36,6 +36,7 @@ namespace EMGUTest
             source.CopyPixels(Int32Rect.Empty, data.Scan0, data.Height * data.Stride, data.Stride);
             btm.UnlockBits(data);
             Image<Bgr, Byte> theImage = new Image<Bgr, byte>(btm);
+            btm.Dispose();  //the pixels are copied, so the GDI bitmap is released
             return theImage;
         }
 

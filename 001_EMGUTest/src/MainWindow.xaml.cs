@@ -18,7 +18,8 @@ namespace EMGUTest
         }
         private void Window_Loaded(object sender, RoutedEventArgs e)
         {
-            // Uses the first sensor; with none attached, indexing [0] fails.
+            // Uses the first sensor; with none attached, there is nothing to analyze.
+            if (KinectSensor.KinectSensors.Count == 0) return;
             _sensor = KinectSensor.KinectSensors[0];
             _ha = new HandAnalyzer(_sensor);
             // Setting the grid's DataContext lets both Image bindings follow OriginalImage and
@@ -28,12 +29,12 @@ namespace EMGUTest
 
         private void button1_Click(object sender, RoutedEventArgs e)
         {
-            _ha.Start();
+            if (_ha != null) _ha.Start();
         }
 
         private void stop_click(object sender, RoutedEventArgs e)
         {
-            _ha.Stop();
+            if (_ha != null) _ha.Stop();
         }
     }
 }

@@ -5,6 +5,7 @@ using System.Windows.Media;
 using System.Windows.Media.Imaging;
 using System.IO;
 using System.Windows.Threading;
+using System.Runtime.InteropServices;
 
 
 using Microsoft.Kinect;
@@ -32,6 +33,9 @@ namespace KinectReader
         DispatcherTimer My_Time = new DispatcherTimer();
 
         Skeleton skeleton3D = new Skeleton();
+
+        [DllImport("gdi32")]
+        private static extern int DeleteObject(IntPtr o);
 
         public MainWindow()
         {
@@ -88,7 +92,9 @@ namespace KinectReader
 
             // The text files are read only after both videos return a frame. One line from each
             // file goes with one video frame, so an early return keeps the files in step with the
-            // frames.
+            // frames. When either file has no line left, the skeleton keeps its last picture.
+            if (sr1.Peek() < 0 || sr2.Peek() < 0)
+                return;
             dataFile1 = ReadTxtFile(sr1);
             skeleton3D = Read3DSkeletonFromTxt(dataFile1);
             skeleton2D = ReadTxtFile(sr2);
@@ -128,12 +134,14 @@ namespace KinectReader
         {
             if (bitmap == null)
                 return null;
+            IntPtr hBitmap = IntPtr.Zero;
 
             try
             {
-                // GetHbitmap creates a GDI bitmap that this code never releases, so each call
-                // leaves a handle behind.
-                return System.Windows.Interop.Imaging.CreateBitmapSourceFromHBitmap(bitmap.GetHbitmap(), IntPtr.Zero, Int32Rect.Empty, BitmapSizeOptions.FromEmptyOptions() );
+                // GetHbitmap creates a GDI bitmap that the garbage collector does not free, so it
+                // is deleted in finally.
+                hBitmap = bitmap.GetHbitmap();
+                return System.Windows.Interop.Imaging.CreateBitmapSourceFromHBitmap(hBitmap, IntPtr.Zero, Int32Rect.Empty, BitmapSizeOptions.FromEmptyOptions() );
             }
             catch
             {
@@ -148,12 +156,13 @@ namespace KinectReader
                 // the conversion throws. Callers must not use it afterwards; the loaded background
                 // bitmap is disposed on its first use.
                 bitmap.Dispose();
+                DeleteObject(hBitmap);
             }
         }
 
         private double[] ReadTxtFile(StreamReader sr)
         {
-            // ReadLine returns null at end of file, and then Split throws. Each call consumes
+            // The timer tick calls this only while the file has a line left. Each call consumes
             // exactly one line.
             string line = sr.ReadLine();
             char[] delimiterChars = { '\t' };
@@ -248,6 +257,8 @@ namespace KinectReader
             My_Time.Stop();
             sr1.Close();
             sr2.Close();
+            _captureColor.Dispose();
+            _captureDepth.Dispose();
         }
 
     }
