@@ -230,7 +230,7 @@ namespace EMGUTest
                     _countHistory++;
 
                     // Wrapping to 0 overwrites the oldest counts.
-                    if (_countHistory == 20)
+                    if (_countHistory == _history.Length)
                     {
                         this.MeanNumber = (Int32)Math.Ceiling((Decimal)_history.Sum() / _history.Length);
                         _countHistory = 0;

@@ -79,7 +79,7 @@ namespace EMGUTest
                 // The low three bits hold the player index, so shifting right by three gives depth
                 // in millimetres, e.g. raw 8000 gives 1000 mm, painted green.
                 int player = rawDepthData[depthIndex] & DepthImageFrame.PlayerIndexBitmask;
-                int depth = rawDepthData[depthIndex] >> 3;
+                int depth = rawDepthData[depthIndex] >> DepthImageFrame.PlayerIndexBitmaskWidth;
 
                 // Only 801–1200 mm becomes green and everything else black, so only that band is
                 // nonzero after the grey conversion.
