@@ -182,16 +182,16 @@ namespace EMGUTest
 
                 // We found this rect in order to not recognise obstacles, like the arm or the hand less fingers
                 // It's like an inner hull, 10px less that the original hull
-                Rectangle dope = new Rectangle(hull.BoundingRectangle.X + (10),
-                                                hull.BoundingRectangle.Y + (20),
-                                                hull.BoundingRectangle.Width - (20),
-                                                hull.BoundingRectangle.Height - (20));
+                Rectangle innerRect = new Rectangle(hull.BoundingRectangle.X + (10),
+                                                     hull.BoundingRectangle.Y + (20),
+                                                     hull.BoundingRectangle.Width - (20),
+                                                     hull.BoundingRectangle.Height - (20));
                 // Keeps defects whose end point lies outside the inner rectangle and in the upper
                 // two-thirds of the hull box. With hull box Y=10 and Height=90, the inner
                 // rectangle starts at Y=30 and the cutoff is y < 70.
                 for (int i = 0; i < _defects.Total; i++)    //For each defect found
                 {
-                    if (!InsidePoint(_defects[i].EndPoint.X, _defects[i].EndPoint.Y, dope) &&
+                    if (!InsidePoint(_defects[i].EndPoint.X, _defects[i].EndPoint.Y, innerRect) &&
                         _defects[i].EndPoint.Y < (hull.BoundingRectangle.Y + (2 * (hull.BoundingRectangle.Height / 3))))
                     {
                         finalArray.Add(_defects[i]);
