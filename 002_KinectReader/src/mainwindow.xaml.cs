@@ -245,7 +245,6 @@ namespace KinectReader
             var skeletonPoint1 = new Point(jointPoint1[0], jointPoint1[1]);
             var skeletonPoint2 = new Point(jointPoint2[0], jointPoint2[1]);
 
-            double size = 3;
             dc.DrawLine(new Pen(new SolidColorBrush(Colors.Red), 5), skeletonPoint1, skeletonPoint2);
 
         }
